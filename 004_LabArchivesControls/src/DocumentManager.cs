@@ -18,6 +18,8 @@ namespace LabArchivesControls.Business
     /// </summary>
     public static class DocumentManager
     {
+        private static bool isSaving;
+
         /// <summary>
         /// The entry of a document that carries the add-in's metadata; null for other documents
         /// and while the add-in opens a file itself (IsSilentOpen).
@@ -51,7 +53,8 @@ namespace LabArchivesControls.Business
         /// <summary>
         /// A plain file save of a tracked document is done here and its file is sent to the service
         /// as the entry's new content; a Save As dialog save and a read-only entry are not sent.
-        /// The save flags are cleared when the save is done.
+        /// The save flags are cleared when the save is done; the host's events for the add-in's
+        /// own save are let through.
         /// </summary>
         public static void ApplicationDocumentBeforeSave(dynamic document, ref bool saveAsUi, ref bool cancel, ApplicationTypes type, Entry activeAppEntry, LA_AppContext appContext)
         {
@@ -61,7 +64,7 @@ namespace LabArchivesControls.Business
 
             try
             {
-                if (CheckingHelper.IsNull(activeAppEntry) || saveAsUi || !isFileSave)
+                if (isSaving || CheckingHelper.IsNull(activeAppEntry) || saveAsUi || !isFileSave)
                 {
                     return;
                 }
@@ -73,7 +76,16 @@ namespace LabArchivesControls.Business
                 }
 
                 cancel = true;
-                document.Save();
+                isSaving = true;
+                try
+                {
+                    document.Save();
+                }
+                finally
+                {
+                    isSaving = false;
+                }
+
                 if (Login(appContext, false))
                 {
                     ServiceClient.Update(appContext.UserInfo, activeAppEntry, File.ReadAllBytes(document.FullName));
