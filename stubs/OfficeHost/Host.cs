@@ -90,9 +90,14 @@ namespace OfficeStub
                     case "save":
                         var args = new object[] { new RibbonControl("FileSave"), false };
                         Call(Find("FileSave"), "onAction", args);
+                        if (!Path.IsPathRooted(doc.FullName))
+                        {
+                            throw new InvalidOperationException("the document has no file yet: use saveas PATH");
+                        }
+
                         if (!(bool)args[1])
                         {
-                            App.Save(doc, Path.IsPathRooted(doc.FullName) ? doc.FullName : Untitled(), false);
+                            App.Save(doc, doc.FullName, false);
                         }
 
                         break;
@@ -134,11 +139,6 @@ namespace OfficeStub
             doc = App.ActiveDocument;
             output.WriteLine("[{0}] {1}", App.Caption, doc == null ? "no document" : string.Format("{0} ({1} of {2}, {3}): {4}", doc.Name, App.Documents.IndexOf(doc) + 1, App.Documents.Count, doc.Saved ? "saved" : "modified", doc.Text));
             return true;
-        }
-
-        private static string Untitled()
-        {
-            throw new InvalidOperationException("the document has no file yet: use saveas PATH");
         }
 
         private XElement Find(string id)
