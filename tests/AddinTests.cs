@@ -54,7 +54,7 @@ public class AddinTests
     {
         Play("Word2007", "edit x\nribbon\nclick buttonDetach\nYes\nribbon\n", File("a.docx", "e1"));
         Assert.Contains("FileSave: label= enabled=True visible=True image=False", output.ToString());
-        Assert.Contains("buttonSave: label=Save enabled=True visible=True image=True", output.ToString());
+        Assert.Contains("buttonSave: label=Save to notebook enabled=True visible=True image=True", output.ToString());
         Assert.Contains("buttonRelogin: label=Log in enabled=True visible=True image=True", output.ToString());
         Assert.Equal(new[] { true, false }, Shown("buttonDetach", "visible=True"));
 
