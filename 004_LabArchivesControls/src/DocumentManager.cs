@@ -86,7 +86,7 @@ namespace LabArchivesControls.Business
                     isSaving = false;
                 }
 
-                if (Login(appContext, false))
+                if (Login(appContext))
                 {
                     ServiceClient.Update(appContext.UserInfo, activeAppEntry, File.ReadAllBytes(document.FullName));
                 }
@@ -109,7 +109,7 @@ namespace LabArchivesControls.Business
         public static Entry Open(ApplicationTypes type, LA_AppContext appContext, out string tmpPath)
         {
             tmpPath = null;
-            if (!Login(appContext, false))
+            if (!Login(appContext))
             {
                 return null;
             }
@@ -170,7 +170,13 @@ namespace LabArchivesControls.Business
         /// </summary>
         public static void Relogin(LA_AppContext appContext, Entry activeAppEntry)
         {
-            Login(appContext, true);
+            if (CheckingHelper.Islogged(appContext))
+            {
+                appContext.UserInfo = null;
+                return;
+            }
+
+            Login(appContext);
         }
 
         /// <summary>
@@ -180,7 +186,7 @@ namespace LabArchivesControls.Business
         /// </summary>
         public static Entry SaveAs(dynamic doc, ApplicationTypes type, LA_AppContext appContext, Entry activeAppEntry)
         {
-            if (CheckingHelper.IsNull(doc) || !Login(appContext, false))
+            if (CheckingHelper.IsNull(doc) || !Login(appContext))
             {
                 return null;
             }
@@ -238,18 +244,13 @@ namespace LabArchivesControls.Business
         }
 
         /// <summary>
-        /// Shows the log-in dialog unless logged in; relogin logs out instead. True when logged in.
+        /// Shows the log-in dialog unless logged in. True when logged in.
         /// </summary>
-        private static bool Login(LA_AppContext appContext, bool relogin)
+        private static bool Login(LA_AppContext appContext)
         {
             if (CheckingHelper.Islogged(appContext))
             {
-                if (relogin)
-                {
-                    appContext.UserInfo = null;
-                }
-
-                return !relogin;
+                return true;
             }
 
             using (var form = new InputForm(Resources.ApplicationName))
