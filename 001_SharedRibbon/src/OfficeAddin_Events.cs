@@ -13,9 +13,9 @@ namespace Shared.Ribbon
 
         protected void AppDocumentOpen(dynamic doc)
         {
-            // Both checks must report null before the method returns, because a COM null proxy may
-            // pass one check and fail the other.
-            if (CheckingHelper.IsNull(doc) && CheckingHelper.IsNullDynamic(doc))
+            // Either check reporting null returns, because a COM null proxy may pass one check and
+            // fail the other.
+            if (CheckingHelper.IsNull(doc) || CheckingHelper.IsNullDynamic(doc))
             {
                 return;
             }
