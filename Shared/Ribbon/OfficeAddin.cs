@@ -55,7 +55,7 @@ namespace Shared.Ribbon
                 {
                     // Documents may be null here if its own lookup failed, in which case the
                     // dynamic call throws and is caught below.
-                    if ((Documents.Count <= 0))
+                    if (Documents.Count <= 0)
                     {
                         return null;
                     }
@@ -204,8 +204,7 @@ namespace Shared.Ribbon
 
         protected Entry GetActiveAppEntryOrCreateNewIfNull(dynamic doc)
         {
-            var activeAppEntry = GetActiveAppEntry(doc) ?? new Entry();
-            return activeAppEntry;
+            return GetActiveAppEntry(doc) ?? new Entry();
         }
 
         /// <summary>

@@ -19,7 +19,6 @@ namespace Shared.Ribbon
         public Bitmap GetCustomImage(IRibbonControl control)
         {
             Bitmap image = null;
-            var appType = GetDocumentApplicationType();
 
             var tag = control.Id;
             if (Equals(tag, "buttonOpen"))
