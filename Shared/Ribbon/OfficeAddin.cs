@@ -218,8 +218,8 @@ namespace Shared.Ribbon
             if (CheckingHelper.IsNotNull(Application))
             {
                 var wordObj = Application.WordBasic;
-                var isAutoSaveVarible = wordObj.GetType().InvokeMember("IsAutosaveEvent", BindingFlags.GetProperty, null, wordObj, null);
-                autoSave = (int.Parse(isAutoSaveVarible.ToString()) == 1);
+                var isAutosaveEvent = wordObj.GetType().InvokeMember("IsAutosaveEvent", BindingFlags.GetProperty, null, wordObj, null);
+                autoSave = (int.Parse(isAutosaveEvent.ToString()) == 1);
             }
 
             return autoSave;

@@ -9,7 +9,7 @@ namespace Shared.Ribbon
 {
     public abstract partial class OfficeAddin
     {
-        #region Excel Document Events
+        #region Document Events
 
         protected void AppDocumentOpen(dynamic doc)
         {

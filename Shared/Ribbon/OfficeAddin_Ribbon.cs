@@ -140,9 +140,9 @@ namespace Shared.Ribbon
                 string tmpPath;
                 // The assignment registers the returned entry in the open-document list before the
                 // document itself is opened.
-                var activeDoc = ActiveEntry = DocumentManager.Open(ApplicationType, AppContext, out tmpPath);
+                var activeEntry = ActiveEntry = DocumentManager.Open(ApplicationType, AppContext, out tmpPath);
 
-                if ((activeDoc != null) && CheckingHelper.IsNotNullOrEmpty(tmpPath))
+                if ((activeEntry != null) && CheckingHelper.IsNotNullOrEmpty(tmpPath))
                 {
                     // If the attachment is already open from the same temporary path, that window
                     // is activated instead of downloading the file again.
@@ -154,9 +154,9 @@ namespace Shared.Ribbon
                     }
                     else
                     {
-                        DocumentManager.DownloadAttachment(AppContext.UserInfo, activeDoc, tmpPath);
+                        DocumentManager.DownloadAttachment(AppContext.UserInfo, activeEntry, tmpPath);
 
-                        if (CheckingHelper.IsReadOnly(activeDoc))
+                        if (CheckingHelper.IsReadOnly(activeEntry))
                         {
                             DialogHelper.ShowInfoMessage(Resources.ReadOnlyInfo, "Info");
                         }
@@ -181,11 +181,11 @@ namespace Shared.Ribbon
                             return;
                         }
 
-                        if (CheckingHelper.IsNotNull(activeDoc) && CheckingHelper.IsNotNullOrEmpty(activeDoc.EId))
+                        if (CheckingHelper.IsNotNull(activeEntry) && CheckingHelper.IsNotNullOrEmpty(activeEntry.EId))
                         {
                             // Writes the entry metadata into the opened file and saves it, so
                             // later opens and saves can find the entry again.
-                            DocumentManager.AddOrUpdateCustomXmlAndSaveDocument(outDoc, activeDoc, AppContext, ApplicationType);
+                            DocumentManager.AddOrUpdateCustomXmlAndSaveDocument(outDoc, activeEntry, AppContext, ApplicationType);
                         }
 
                         DocumentManager.UpdateWindowCaption(Application, outDoc, DefaultCaption, ApplicationType);
